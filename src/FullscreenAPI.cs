@@ -110,7 +110,7 @@ namespace Gecko
                     GeckoHtmlElement Video = Videos[Index];
                     // Videos already wrapped are skipped, so a second DOMContentLoaded or Init
                     // call adds no second button.
-                    if (Operators.CompareString(Video.Parent.Id, "fs_wr", false) != 0)
+                    if (Operators.CompareString(Video.Parent.GetAttribute("name"), "fs_wr", false) != 0)
                     {
                         GeckoHtmlElement Wrapper = ((GeckoDomDocument)Gecko.Document).CreateHtmlElement("span");
                         Wrapper.SetAttribute("name", "fs_wr");
