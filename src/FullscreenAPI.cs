@@ -99,7 +99,7 @@ namespace Gecko
         private void AddFullScreenSupport()
         {
             // Injects FULLDIV into document and fullscreen buttons on html5 video elements
-            if ((object)Gecko.Document != null && (object)(((GeckoDomDocument)Gecko.Document).GetElementById("fs_fr")) == null)
+            if (Gecko.Document != null && Gecko.Document.GetElementById("fs_fr") == null)
             {
                 // Inserted after the body so the fixed black frame is outside any page layout it
                 // might inherit from body children.
@@ -112,7 +112,7 @@ namespace Gecko
                     // call adds no second button.
                     if (Operators.CompareString(Video.Parent.GetAttribute("name"), "fs_wr", false) != 0)
                     {
-                        GeckoHtmlElement Wrapper = ((GeckoDomDocument)Gecko.Document).CreateHtmlElement("span");
+                        GeckoHtmlElement Wrapper = Gecko.Document.CreateHtmlElement("span");
                         Wrapper.SetAttribute("name", "fs_wr");
                         Video.ParentElement.InsertBefore(Wrapper, Video);
                         Wrapper.AppendChild(Video);
@@ -141,9 +141,9 @@ namespace Gecko
                 // get primary screen size
                 GeckoHtmlElement Video = Support.QueryXPath(Gecko.Document, $"//{TagName}[@pp_fs]/descendant::video");
                 // find video
-                double AspectRatio = (double)(Video.ClientWidth / (double)Video.ClientHeight);
+                double AspectRatio = Video.ClientWidth / (double)Video.ClientHeight;
                 // get aspect ratio
-                PlaceHolder = (GeckoHtmlElement)((GeckoDomDocument)Video.OwnerDocument).CreateElement("span");
+                PlaceHolder = (GeckoHtmlElement)Video.OwnerDocument.CreateElement("span");
                 // create placeholder
                 PlaceHolder.Id = "fs_ph";
                 // The placeholder keeps the video's exact slot in the page so closing can swap the
@@ -192,7 +192,7 @@ namespace Gecko
 
         private GeckoHtmlElement FS_FR()
         {
-            return (GeckoHtmlElement)(((GeckoDomDocument)Gecko.Document).GetElementById("fs_fr"));
+            return (GeckoHtmlElement)Gecko.Document.GetElementById("fs_fr");
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace Gecko
         private void SetScrollValue(string Value)
         {
             Gecko.Document.Body.Style.SetPropertyValue("overflow", Value);
-            ((GeckoHtmlElement)((GeckoDomDocument)Gecko.Document).DocumentElement).Style.SetPropertyValue("overflow", Value);
+            ((GeckoHtmlElement)Gecko.Document.DocumentElement).Style.SetPropertyValue("overflow", Value);
         }
 
         /// <summary>

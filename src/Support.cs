@@ -83,7 +83,7 @@ namespace Gecko
                     break;
                 }
 
-                if ((object)Node.NextSibling == null)
+                if (Node.NextSibling == null)
                 {
                     FirstElement = Element;
                     break;
