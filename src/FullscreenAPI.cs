@@ -269,11 +269,10 @@ namespace Gecko
         public FullscreenAPI()
         {
             FullForm = new Form();
-            var NewForm = FullForm;
-            NewForm.BackColor = System.Drawing.Color.Black;
-            NewForm.FormBorderStyle = FormBorderStyle.None;
-            NewForm.WindowState = FormWindowState.Maximized;
-            NewForm.TopMost = true;
+            FullForm.BackColor = System.Drawing.Color.Black;
+            FullForm.FormBorderStyle = FormBorderStyle.None;
+            FullForm.WindowState = FormWindowState.Maximized;
+            FullForm.TopMost = true;
             // Enables the engine's own full-screen API preference for all browsers using these
             // user preferences.
             GeckoPreferences.User["full-screen-api.enabled"] = true;

@@ -12,34 +12,28 @@ namespace Gecko
         /// </summary>
         internal static GeckoHtmlElement QueryXPath(GeckoDocument Document, string XPath)
         {
-            GeckoHtmlElement QueryXPath;
             try
             {
-                QueryXPath = (GeckoHtmlElement)Document.EvaluateXPath(Quoted(XPath)).GetNodes().First();
+                return (GeckoHtmlElement)Document.EvaluateXPath(Quoted(XPath)).GetNodes().First();
             }
 
             catch (Exception)
             {
-                QueryXPath = null;
+                return null;
             }
-
-            return QueryXPath;
         }
 
         internal static GeckoHtmlElement QueryXPath(GeckoHtmlElement Element, string XPath)
         {
-            GeckoHtmlElement QueryXPath;
             try
             {
-                QueryXPath = (GeckoHtmlElement)Element.EvaluateXPath(Quoted(XPath)).GetNodes().First();
+                return (GeckoHtmlElement)Element.EvaluateXPath(Quoted(XPath)).GetNodes().First();
             }
 
             catch (Exception)
             {
-                QueryXPath = null;
+                return null;
             }
-
-            return QueryXPath;
         }
 
         /// <summary>
@@ -72,27 +66,22 @@ namespace Gecko
         /// </summary>
         public static GeckoHtmlElement FirstElement(GeckoHtmlElement Element)
         {
-            GeckoHtmlElement FirstElement;
             // Element must have at least one child; a childless element would leave Node null.
             GeckoNode Node = Element.FirstChild;
             while (true)
             {
                 if (Node.NodeType == NodeType.Element)
                 {
-                    FirstElement = (GeckoHtmlElement)Node;
-                    break;
+                    return (GeckoHtmlElement)Node;
                 }
 
                 if (Node.NextSibling == null)
                 {
-                    FirstElement = Element;
-                    break;
+                    return Element;
                 }
 
                 Node = Node.NextSibling;
             }
-
-            return FirstElement;
         }
 
         /// <summary>
@@ -101,19 +90,16 @@ namespace Gecko
         /// </summary>
         public static string ExecScript(GeckoWindow Window, string Script)
         {
-            string ExecScript;
             try
             {
                 using (var Context = new AutoJSContext(Window))
-                    ExecScript = Context.EvaluateScript(Script).ToString();
+                    return Context.EvaluateScript(Script).ToString();
             }
 
             catch (Exception Ex)
             {
-                ExecScript = Ex.Message;
+                return Ex.Message;
             }
-
-            return ExecScript;
         }
     }
 }
